@@ -187,12 +187,11 @@ namespace Torvoza.Kingshop.NewDal
                         {
                             sb.AppendLine(" RefreshKeyOverdue=@Refresh_Expires_In,");
                         }
-                        // AppendLine ends every SET item with ",\r\n". The first Remove at
-                        // Length-2 drops the '\r' and the second drops the comma, so "
-                        // SessionKey=@SessionKey,\r\n" becomes " SessionKey=@SessionKey\n". This
-                        // only holds while each item is added with AppendLine and ends in a comma.
-                        sb = sb.Remove(sb.Length - 2, 1);
-                        sb = sb.Remove(sb.Length - 2, 1);
+                        // Every SET item ends with a comma and AppendLine's line break, which is
+                        // "\r\n" or "\n" by system. Removing the last comma keeps the line break,
+                        // so " SessionKey=@SessionKey,\n" becomes " SessionKey=@SessionKey\n". This
+                        // only holds while each item ends in a comma.
+                        sb = sb.Remove(sb.ToString().LastIndexOf(','), 1);
                         sb.AppendLine(" Where 1=1");
                         sb.AppendLine(" And KSCustomer_ID=@KSCustomer_ID");
                         
@@ -2942,11 +2941,9 @@ WHERE 1 = 1
                         {
                             sb.AppendLine(" A.RefreshKeyExpireTime=@Refresh_Expires_In,");
                         }
-                        // This is the same comma-trimming trick as in RefreshToken: each
-                        // "X=@Y,\r\n" line loses its '\r' and then its comma before FROM is
-                        // appended.
-                        sb = sb.Remove(sb.Length - 2, 1);
-                        sb = sb.Remove(sb.Length - 2, 1);
+                        // This is the same comma trim as in RefreshToken: the last "X=@Y," line
+                        // loses its comma, whatever its line break, before FROM is appended.
+                        sb = sb.Remove(sb.ToString().LastIndexOf(','), 1);
                         sb.AppendLine(" FROM ThirdPlatformManagement A ");
                         // The update goes to the ThirdPlatformManagement row linked through the
                         // join, so every channel that shares that AutoID sees the new token. A

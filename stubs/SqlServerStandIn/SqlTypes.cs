@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Microsoft.Data.Sqlite;
+using SQLitePCL;
 
 namespace SqlServerStandIn
 {
@@ -108,6 +109,34 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
+        /// The rows of a query about the schema, with text arguments; it runs in the connection's
+        /// pending transaction, if any.
+        /// </summary>
+        public static List<object[]> Rows(SqliteConnection connection, string sql, params string[] args)
+        {
+            List<object[]> rows = new List<object[]>();
+            sqlite3_stmt stmt;
+            raw.sqlite3_prepare_v2(connection.Handle, sql, out stmt);
+            using (stmt)
+            {
+                for (int i = 0; i < args.Length; i++)
+                {
+                    raw.sqlite3_bind_text(stmt, i + 1, args[i]);
+                }
+                while (raw.sqlite3_step(stmt) == raw.SQLITE_ROW)
+                {
+                    object[] row = new object[raw.sqlite3_column_count(stmt)];
+                    for (int i = 0; i < row.Length; i++)
+                    {
+                        row[i] = raw.sqlite3_column_type(stmt, i) == raw.SQLITE_INTEGER ? (object)raw.sqlite3_column_int64(stmt, i) : raw.sqlite3_column_text(stmt, i).utf8_to_string();
+                    }
+                    rows.Add(row);
+                }
+            }
+            return rows;
+        }
+
+        /// <summary>
         /// The schema of a result set as a data reader describes it. With keys, a column is a key
         /// when its table's whole primary key is among the result's columns.
         /// </summary>
@@ -130,23 +159,15 @@ namespace SqlServerStandIn
             foreach (string table in withKeys ? tables.Where(t => t != null).Distinct(StringComparer.OrdinalIgnoreCase) : Enumerable.Empty<string>())
             {
                 keys[table] = new List<string>();
-                using (SqliteCommand cmd = connection.CreateCommand())
+                foreach (object[] column in Rows(connection, "SELECT name, pk, [notnull] FROM pragma_table_info(?) ORDER BY pk", table))
                 {
-                    cmd.CommandText = "SELECT name, pk, [notnull] FROM pragma_table_info($table) ORDER BY pk";
-                    cmd.Parameters.AddWithValue("$table", table);
-                    using (SqliteDataReader reader = cmd.ExecuteReader())
+                    if ((long)column[1] > 0)
                     {
-                        while (reader.Read())
-                        {
-                            if (reader.GetInt64(1) > 0)
-                            {
-                                keys[table].Add(reader.GetString(0));
-                            }
-                            if (reader.GetInt64(2) != 0)
-                            {
-                                notNull.Add(table + "." + reader.GetString(0));
-                            }
-                        }
+                        keys[table].Add((string)column[0]);
+                    }
+                    if ((long)column[2] != 0)
+                    {
+                        notNull.Add(table + "." + column[0]);
                     }
                 }
             }

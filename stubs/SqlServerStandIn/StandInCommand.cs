@@ -148,7 +148,7 @@ namespace SqlServerStandIn
             }
             else
             {
-                ResultSet result = Query(TSql.Translate(s), TSql.ColumnTypes(s));
+                ResultSet result = Query(TSql.Translate(s), TSql.ColumnTypes(s, DeclaredType));
                 if (result != null)
                 {
                     results.Add(result);
@@ -228,6 +228,11 @@ namespace SqlServerStandIn
                 result.Schema = SqlTypes.SchemaTable(Sqlite, result, tables, origins, withKeys);
                 return result;
             }
+        }
+
+        private string DeclaredType(string table, string column)
+        {
+            return SqlTypes.Rows(Sqlite, "SELECT type FROM pragma_table_info(?) WHERE name = ? COLLATE NOCASE", table, column).Select(r => (string)r[0]).FirstOrDefault();
         }
 
         private static void Check(int rc, sqlite3 db, string sql)

@@ -1,7 +1,6 @@
 // Stand-in for SQL Server's connection (SqlConnection): a SQLite connection (for example
 // "Data Source=ks2.db") with the SQL Server functions that the library's SQL calls.
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
@@ -73,22 +72,9 @@ namespace SqlServerStandIn
                     transaction.Rollback();
                 }
                 // A pooled connection starts again without temporary tables, as on SQL Server.
-                List<string> tables = new List<string>();
-                using (SqliteCommand cmd = inner.CreateCommand())
+                foreach (object[] table in SqlTypes.Rows(inner, "SELECT name FROM temp.sqlite_master WHERE type = 'table'"))
                 {
-                    cmd.CommandText = "SELECT name FROM temp.sqlite_master WHERE type = 'table'";
-                    using (SqliteDataReader reader = cmd.ExecuteReader())
-                    {
-                        while (reader.Read())
-                        {
-                            tables.Add(reader.GetString(0));
-                        }
-                    }
-                    foreach (string table in tables)
-                    {
-                        cmd.CommandText = "DROP TABLE temp.[" + table.Replace("]", "]]") + "]";
-                        cmd.ExecuteNonQuery();
-                    }
+                    SqlTypes.Rows(inner, "DROP TABLE temp.[" + ((string)table[0]).Replace("]", "]]") + "]");
                 }
             }
             inner.Close();

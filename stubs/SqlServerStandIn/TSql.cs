@@ -530,20 +530,35 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// The SQL type that the first SELECT of the statement gives each named column by CAST or
-        /// CONVERT, directly or as the one column of a scalar subquery.
+        /// CONVERT, directly or as the one column of a scalar subquery, or by ISNULL, whose type
+        /// is its first column's declared type (given by declaredType(table, column)).
         /// </summary>
-        public static Dictionary<string, string> ColumnTypes(List<Token> statement)
+        public static Dictionary<string, string> ColumnTypes(List<Token> statement, Func<string, string, string> declaredType)
         {
             Dictionary<string, string> types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (statement.Count == 0 || !statement[0].Is("SELECT"))
             {
                 return types;
             }
+            int from = statement.FindIndex(t => t.Is("FROM"));
             foreach (List<Token> item in SelectItems(statement))
             {
                 string name;
                 List<Token> expression = SplitAlias(item, out name);
                 string type = ExpressionType(expression);
+                if (type == null && from > 0 && expression.Count == 2 && expression[0].Is("ISNULL") && expression[1].Kind == TokenKind.Group)
+                {
+                    List<Token> column = Split(expression[1].Children, ",")[0];
+                    List<Token> fromClause = statement.GetRange(from + 1, statement.Count - from - 1);
+                    if (column.Count == 3 && column[1].IsSymbol(".") && fromClause.Any(t => t.IsName && string.Equals(t.Value, column[0].Value, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        type = declaredType(FindTable(fromClause, column[0].Value)[0].Value, column[2].Value);
+                    }
+                    else if (column.Count == 1 && column[0].IsName && fromClause[0].IsName)
+                    {
+                        type = declaredType(fromClause[0].Value, column[0].Value);
+                    }
+                }
                 if (name != null && type != null)
                 {
                     types[name] = type;
