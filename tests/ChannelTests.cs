@@ -247,6 +247,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Channel("C2", 2);
             Channel("D3", 2);
             Execute("UPDATE KS2_Customer SET Status = 1 WHERE KSCustomer_ID = 'D3'");
+            Execute("UPDATE KS2_Customer SET SellerNo = NULL WHERE KSCustomer_ID = 'C2'");
             Insert("KS2_Platform", "ID,PlatformName", 2, "JD");
 
             DataTable byText = customer.Find(Conditions("KSCustomer_ID", "C", "SellerNo", "")).Tables["KS2_Customer"];

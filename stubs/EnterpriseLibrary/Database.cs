@@ -62,15 +62,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         /// </summary>
         public int ExecuteNonQuery(DbCommand command)
         {
-            DbConnection own = PrepareConnection(command);
-            try
-            {
-                return command.ExecuteNonQuery();
-            }
-            finally
-            {
-                ReleaseConnection(command, own);
-            }
+            return Execute(command, command.ExecuteNonQuery);
         }
 
         /// <summary>
@@ -78,15 +70,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         /// </summary>
         public object ExecuteScalar(DbCommand command)
         {
-            DbConnection own = PrepareConnection(command);
-            try
-            {
-                return command.ExecuteScalar();
-            }
-            finally
-            {
-                ReleaseConnection(command, own);
-            }
+            return Execute(command, command.ExecuteScalar);
         }
 
         /// <summary>
@@ -94,19 +78,14 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         /// </summary>
         public DataSet ExecuteDataSet(DbCommand command)
         {
-            DbConnection own = PrepareConnection(command);
-            try
+            return Execute(command, () =>
             {
                 DbDataAdapter adapter = factory.CreateDataAdapter();
                 adapter.SelectCommand = command;
                 DataSet ds = new DataSet();
                 adapter.Fill(ds);
                 return ds;
-            }
-            finally
-            {
-                ReleaseConnection(command, own);
-            }
+            });
         }
 
         /// <summary>
@@ -124,6 +103,19 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             {
                 ReleaseConnection(command, own);
                 throw;
+            }
+        }
+
+        private T Execute<T>(DbCommand command, Func<T> run)
+        {
+            DbConnection own = PrepareConnection(command);
+            try
+            {
+                return run();
+            }
+            finally
+            {
+                ReleaseConnection(command, own);
             }
         }
 

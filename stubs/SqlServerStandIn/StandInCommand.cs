@@ -143,7 +143,7 @@ namespace SqlServerStandIn
                 ResultSet result = Query(TSql.Translate(select), null);
                 if (result.Rows.Count > 0)
                 {
-                    variables[s[1].Value] = result.Rows[result.Rows.Count - 1][0];
+                    variables[s[1].Value] = ToSqlite(result.Rows[result.Rows.Count - 1][0], DbType.Object);
                 }
             }
             else
