@@ -74,7 +74,7 @@ CREATE TABLE KS2_StoreInfo (
 )
 CREATE TABLE KS2_StoreStockRange (
     KSCustomer_ID varchar(50) NOT NULL, StoreID varchar(50) NOT NULL, [Type] int NOT NULL, StockID varchar(50) NOT NULL,
-    Scale decimal(18,4), IsBind bit, IsPriorityDelivery bit, PRIMARY KEY (KSCustomer_ID, StoreID, [Type], StockID)
+    Scale decimal(18,4), IsBind bit, IsPriorityDelivery bit
 )
 CREATE TABLE KS2_PickUpStationSetting (
     KSCustomer_ID varchar(50) NOT NULL, PickUpStationName nvarchar(100), Customer_ID varchar(50) NOT NULL,

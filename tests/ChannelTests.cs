@@ -42,7 +42,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             DataSet ds = customer.SelectByID("C1");
 
             Assert.Equal(ChannelTables, ds.Tables.Cast<DataTable>().Select(t => t.TableName));
-            Assert.All(ds.Tables.Cast<DataTable>(), t => Assert.NotEmpty(t.PrimaryKey));
+            Assert.All(ds.Tables.Cast<DataTable>(), t => Assert.Equal(t.TableName == "KS2_StoreStockRange", t.PrimaryKey.Length == 0));
             Assert.Equal(new[] { "KSCustomer_ID" }, ds.Tables["KS2_Customer"].PrimaryKey.Select(c => c.ColumnName));
             DataRow channel = ds.Tables["KS2_Customer"].Rows[0];
             Assert.Equal(new object[] { "Cust1", "Main warehouse", "Express", "E-bill", "Return warehouse", true },

@@ -79,6 +79,11 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Assert.Equal(new[] { "H1:1:CU3:True", "S1:1:CU1:True", "S1:1:CU2:False", "S1:2:W1:False" },
                 Rows("SELECT StoreID, Type, StockID, IsBind FROM KS2_StoreStockRange ORDER BY StoreID, Type, StockID"));
             Assert.Equal(new[] { "CU9:New:S1" }, Rows("SELECT Customer_ID, PickUpStationName, StoreID FROM KS2_PickUpStationSetting"));
+
+            ds.Tables["KS2_PickUpStationSetting"].Rows[0]["PickUpStationName"] = "Renamed";
+            Assert.True(customer.SaveOnlineStoreAndPickUpStation("C1", ds));
+
+            Assert.Equal(new[] { "CU9:Renamed:S1" }, Rows("SELECT Customer_ID, PickUpStationName, StoreID FROM KS2_PickUpStationSetting"));
         }
 
         [Fact]
