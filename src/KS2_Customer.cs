@@ -1235,6 +1235,10 @@ namespace Torvoza.Kingshop.NewDal
                 if (tran != null) tran.Rollback();
                 throw ex;
             }
+            finally
+            {
+                if (conn != null) conn.Dispose();
+            }
         }
 
         /// <summary>
@@ -2152,7 +2156,7 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("INNER JOIN KS2_Options B ON A.KSCustomer_ID=B.KSCustomer_ID AND B.[Key]='KS2_YouZanUseMode'");
                     // This selects platform 20 channels with KS2_YouZanUseMode on, stored either
                     // as 1 or as text 'TRUE' in any case.
-                    sb.AppendLine(" WHERE ISNULL(A.KSCustomer_ID,'')<>'' AND A.PlatformID=20 AND (ISNULL(B.Data,0)=1 OR upper(ISNULL(B.Data,'FALSE'))='TRUE')");
+                    sb.AppendLine(" WHERE ISNULL(A.KSCustomer_ID,'')<>'' AND A.PlatformID=20 AND (ISNULL(B.Data,0)='1' OR upper(ISNULL(B.Data,'FALSE'))='TRUE')");
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
@@ -2255,6 +2259,7 @@ namespace Torvoza.Kingshop.NewDal
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
+                        cmd.Transaction = tran;
                         db.AddInParameter(cmd, "KSCustomer_ID", DbType.AnsiString, ksCustomer_ID);
                         db.ExecuteNonQuery(cmd);
                         tran.Commit();
@@ -2414,6 +2419,7 @@ namespace Torvoza.Kingshop.NewDal
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
+                        cmd.Transaction = tran;
                         db.AddInParameter(cmd, "KSCustomer_ID", DbType.AnsiString, ksCustomer_ID);
                         db.ExecuteNonQuery(cmd);
                         tran.Commit();

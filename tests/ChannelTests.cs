@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Linq;
+using SqlServerStandIn;
+using Torvoza.Common.Dal;
 using Xunit;
 
 namespace Torvoza.Kingshop.NewDal.Tests
@@ -14,6 +18,37 @@ namespace Torvoza.Kingshop.NewDal.Tests
             "KS2_Customer", "KS2_CustomerAdd", "KS2_JITCooperationNo", "KS2_StoreInfo", "KS2_StoreStockRange",
             "KS2_PickUpStationSetting", "KS2_PlatformAutoSortingExcludeStock"
         };
+
+        /// <summary>
+        /// The stand-in's provider, keeping each connection it makes so that a test can see any
+        /// left open.
+        /// </summary>
+        private sealed class TrackingFactory : DbProviderFactory
+        {
+            public readonly List<DbConnection> Connections = new List<DbConnection>();
+
+            public override DbConnection CreateConnection()
+            {
+                DbConnection conn = StandInFactory.Instance.CreateConnection();
+                Connections.Add(conn);
+                return conn;
+            }
+
+            public override DbCommand CreateCommand()
+            {
+                return StandInFactory.Instance.CreateCommand();
+            }
+
+            public override DbParameter CreateParameter()
+            {
+                return StandInFactory.Instance.CreateParameter();
+            }
+
+            public override DbDataAdapter CreateDataAdapter()
+            {
+                return StandInFactory.Instance.CreateDataAdapter();
+            }
+        }
 
         private static void FullChannel(string id)
         {
@@ -197,6 +232,8 @@ namespace Torvoza.Kingshop.NewDal.Tests
             ds.Tables["KS2_Customer"].Rows[0]["KS_Status"] = true;
             ds.Tables["KS2_Customer"].Rows[0]["SellerNo"] = "Changed";
             ds.Tables["KS2_JITCooperationNo"].Clear();
+            TrackingFactory factory = new TrackingFactory();
+            DatabaseService.ProviderFactory = factory;
 
             Exception ex = Assert.ThrowsAny<Exception>(() => customer.Save(ds, true, "C1", "admin"));
 
@@ -207,6 +244,7 @@ namespace Torvoza.Kingshop.NewDal.Tests
             Execute("UPDATE KS2_RetailOrder SET IsSplit = 1");
             customer.Save(ds, true, "C1", "admin");
             Assert.Equal(1, Scalar("SELECT Status FROM KS2_Customer"));
+            Assert.All(factory.Connections, conn => Assert.Equal(ConnectionState.Closed, conn.State));
         }
 
         [Fact]

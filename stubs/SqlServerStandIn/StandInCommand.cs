@@ -82,6 +82,10 @@ namespace SqlServerStandIn
                 {
                     throw new InvalidOperationException("The command needs an open connection.");
                 }
+                if (connection.Pending != null && DbTransaction != connection.Pending)
+                {
+                    throw new InvalidOperationException("The command needs the connection's pending transaction.");
+                }
                 return connection.Inner;
             }
         }

@@ -14,6 +14,15 @@ namespace SqlServerStandIn
         private readonly SqliteConnection inner = new SqliteConnection();
         private SqliteTransaction transaction;
 
+        /// <summary>
+        /// The transaction begun on this connection and not yet committed or rolled back; a
+        /// command must run in it, as on SQL Server.
+        /// </summary>
+        internal SqliteTransaction Pending
+        {
+            get { return transaction != null && transaction.Connection != null ? transaction : null; }
+        }
+
         internal SqliteConnection Inner
         {
             get { return inner; }
@@ -67,9 +76,9 @@ namespace SqlServerStandIn
         {
             if (inner.State == ConnectionState.Open)
             {
-                if (transaction != null && transaction.Connection != null)
+                if (Pending != null)
                 {
-                    transaction.Rollback();
+                    Pending.Rollback();
                 }
                 // A pooled connection starts again without temporary tables, as on SQL Server.
                 foreach (object[] table in SqlTypes.Rows(inner, "SELECT name FROM temp.sqlite_master WHERE type = 'table'"))
