@@ -75,17 +75,17 @@ namespace Torvoza.Kingshop.NewDal
                 using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                 {
                     db.AddInParameter(cmd, "KSCustomer_ID", DbType.AnsiString, ksCustomer_ID);
-                    DataSet dsGoods = DatabaseService.ExecuteDataSetWithKey(cmd);
+                    DataSet dsCustomer = DatabaseService.ExecuteDataSetWithKey(cmd);
                     // The table names follow the order of the SELECT statements above. Adding or
                     // moving a query shifts every index.
-                    dsGoods.Tables[0].TableName = "KS2_Customer";  
-                    dsGoods.Tables[1].TableName = "KS2_CustomerAdd";
-                    dsGoods.Tables[2].TableName = "KS2_JITCooperationNo";
-                    dsGoods.Tables[3].TableName = "KS2_StoreInfo";
-                    dsGoods.Tables[4].TableName = "KS2_StoreStockRange";
-                    dsGoods.Tables[5].TableName = "KS2_PickUpStationSetting";
-                    dsGoods.Tables[6].TableName = "KS2_PlatformAutoSortingExcludeStock";
-                    return dsGoods;
+                    dsCustomer.Tables[0].TableName = "KS2_Customer";  
+                    dsCustomer.Tables[1].TableName = "KS2_CustomerAdd";
+                    dsCustomer.Tables[2].TableName = "KS2_JITCooperationNo";
+                    dsCustomer.Tables[3].TableName = "KS2_StoreInfo";
+                    dsCustomer.Tables[4].TableName = "KS2_StoreStockRange";
+                    dsCustomer.Tables[5].TableName = "KS2_PickUpStationSetting";
+                    dsCustomer.Tables[6].TableName = "KS2_PlatformAutoSortingExcludeStock";
+                    return dsCustomer;
                 }
             }
             catch (Exception ex)
@@ -809,7 +809,7 @@ namespace Torvoza.Kingshop.NewDal
                 // chose, not the ones typed in.
                 UpdateKey("PlatformID", new[] { dtCustomer, dtCustAdd });
 
-                DataTable dtChaoChao = ds.Tables["KS2_JITCooperationNo"];
+                DataTable dtJITCooperationNo = ds.Tables["KS2_JITCooperationNo"];
                 DataTable dtOnlineStore = ds.Tables["KS2_StoreInfo"];
                 DataTable dtOnlineStoreStockRange = ds.Tables["KS2_StoreStockRange"];
                 DataTable dtOnlinePickUpStation = ds.Tables["KS2_PickUpStationSetting"];
@@ -819,7 +819,7 @@ namespace Torvoza.Kingshop.NewDal
                 // are.
                 string tmpCustomer = DatabaseService.DataTableToSqlTmpTable(db, conn, dtCustomer);
                 string tmpCustomerAdd = DatabaseService.DataTableToSqlTmpTable(db, conn, dtCustAdd);
-                string tmpChaoChao = DatabaseService.DataTableToSqlTmpTable(db, conn, dtChaoChao);
+                string tmpJITCooperationNo = DatabaseService.DataTableToSqlTmpTable(db, conn, dtJITCooperationNo);
                 string tmpOnlineStore = DatabaseService.DataTableToSqlTmpTable(db, conn, dtOnlineStore);
                 string tmpOnlineStoreStockRange = DatabaseService.DataTableToSqlTmpTable(db, conn, dtOnlineStoreStockRange);
                 string tmpOnlinePickUpStation = DatabaseService.DataTableToSqlTmpTable(db, conn, dtOnlinePickUpStation);
@@ -980,7 +980,7 @@ namespace Torvoza.Kingshop.NewDal
                 sb.AppendLine(" WHERE KSCustomer_ID = @KSCustomer_ID");
                 sb.AppendLine("INSERT INTO KS2_JITCooperationNo (KSCustomer_ID, CooperationNo)");
                 sb.AppendLine(" SELECT @KSCustomer_ID, CooperationNo");
-                sb.AppendLine(" FROM [" + tmpChaoChao + "]");
+                sb.AppendLine(" FROM [" + tmpJITCooperationNo + "]");
                 sb.AppendLine("WHERE 1=1");
 
                 using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
@@ -1121,7 +1121,7 @@ namespace Torvoza.Kingshop.NewDal
 
                 if (ds.Tables.Contains("WarehouseConfig"))
                 {
-                    string tmpChainWarehouse = DatabaseService.DataTableToSqlTmpTable(db, conn, tran, ds.Tables["WarehouseConfig"]);
+                    string tmpWarehouseConfig = DatabaseService.DataTableToSqlTmpTable(db, conn, tran, ds.Tables["WarehouseConfig"]);
 
                     sb.Clear();
                     sb.AppendLine("DELETE KS2_WarehouseShopConfig");
@@ -1131,7 +1131,7 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("INSERT INTO KS2_WarehouseShopConfig (MainID, ID, KSCustomer_ID,UnitType,Scale,IsPriorityDelivery)");
                     // Utype arrives as display text. Any value other than the two names maps to 0,
                     // which neither delete clause ever removes.
-                    sb.AppendLine("Select MainID, ID, @KSCustomer_ID,CASE Utype WHEN '店铺' THEN 1 WHEN  '仓库' THEN 2 ELSE 0 END AS UnitType,Scale,IsPriorityDelivery From " + tmpChainWarehouse);
+                    sb.AppendLine("Select MainID, ID, @KSCustomer_ID,CASE Utype WHEN '店铺' THEN 1 WHEN  '仓库' THEN 2 ELSE 0 END AS UnitType,Scale,IsPriorityDelivery From " + tmpWarehouseConfig);
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
@@ -1143,14 +1143,14 @@ namespace Torvoza.Kingshop.NewDal
 
                 if (ds.Tables.Contains("ShopConfig"))
                 {
-                    string tmpShop = DatabaseService.DataTableToSqlTmpTable(db, conn, tran, ds.Tables["ShopConfig"]);
+                    string tmpShopConfig = DatabaseService.DataTableToSqlTmpTable(db, conn, tran, ds.Tables["ShopConfig"]);
                     sb.Clear();
                     sb.AppendLine("DELETE KS2_WarehouseShopConfig");
                     sb.AppendLine(" WHERE KSCustomer_ID = @KSCustomer_ID AND UnitType =3 ");
                     sb.AppendLine("INSERT INTO KS2_WarehouseShopConfig (MainID, ID, KSCustomer_ID,UnitType)");
                     // Rows from ShopConfig always get UnitType 3, whatever the incoming table
                     // holds.
-                    sb.AppendLine("Select MainID, ID, @KSCustomer_ID,3 From "+ tmpShop);
+                    sb.AppendLine("Select MainID, ID, @KSCustomer_ID,3 From "+ tmpShopConfig);
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
@@ -1206,12 +1206,12 @@ namespace Torvoza.Kingshop.NewDal
                 #region 平台自动排单排除可用库存仓店
                 if (ds.Tables.Contains("KS2_PlatformAutoSortingExcludeStock"))
                 {
-                    string sTmpOwnSales = DatabaseService.DataTableToSqlTmpTable(db, conn, tran, ds.Tables["KS2_PlatformAutoSortingExcludeStock"]);
+                    string sTmpExcludeStock = DatabaseService.DataTableToSqlTmpTable(db, conn, tran, ds.Tables["KS2_PlatformAutoSortingExcludeStock"]);
                     sb.Clear();
                     sb.AppendLine("DELETE A FROM KS2_PlatformAutoSortingExcludeStock A WHERE A.KSCustomer_ID = @KSCustomer_ID");
                     sb.AppendLine("INSERT KS2_PlatformAutoSortingExcludeStock(KSCustomer_ID, StockID, StockType)");
                     sb.AppendLine("SELECT A.KSCustomer_ID, A.StockID, A.StockType ");
-                    sb.AppendLine("FROM [" + sTmpOwnSales + "] A ");
+                    sb.AppendLine("FROM [" + sTmpExcludeStock + "] A ");
                     // Only rows tagged with this channel are inserted, so other channels' rows in
                     // the incoming table are dropped.
                     sb.AppendLine("WHERE A.KSCustomer_ID = @KSCustomer_ID");
@@ -1689,10 +1689,10 @@ namespace Torvoza.Kingshop.NewDal
             using (DbConnection conn = db.CreateConnection())
             {
                 conn.Open();
-                string tmpOnline = DatabaseService.DataTableToSqlTmpTable(db, conn, dsKS2_Customer.Tables["KS2_Customer"]);
+                string tmpCustomer = DatabaseService.DataTableToSqlTmpTable(db, conn, dsKS2_Customer.Tables["KS2_Customer"]);
                 // The clustered index on the temp table's KSCustomer_ID supports the EXISTS lookup
                 // below.
-                CreateClusteredIndex(db, conn, sb, tmpOnline, "KSCustomer_ID");
+                CreateClusteredIndex(db, conn, sb, tmpCustomer, "KSCustomer_ID");
 
                 try
                 {
@@ -1715,7 +1715,7 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("    , A.JDCustomerNo AS shopNo");
                     sb.AppendLine(" FROM KS2_Customer A ");
                     sb.AppendLine(" INNER JOIN KS2_Platform B ON A.PlatformID = B.ID");
-                    sb.AppendLine(" WHERE EXISTS(SELECT 1 FROM [" + tmpOnline + "] CA WHERE A.KSCustomer_ID = CA.KSCustomer_ID)");
+                    sb.AppendLine(" WHERE EXISTS(SELECT 1 FROM [" + tmpCustomer + "] CA WHERE A.KSCustomer_ID = CA.KSCustomer_ID)");
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
@@ -1969,10 +1969,10 @@ namespace Torvoza.Kingshop.NewDal
                         // The clustered index on Barcode supports the EXISTS lookup against the
                         // temp table.
                         sb.AppendLine("CREATE CLUSTERED INDEX IX_" + tBarcode + " ON [" + tBarcode + "](Barcode)");      // 编码加索引                        
-                        using (DbCommand dmd = db.GetSqlStringCommand(sb.ToString()))
+                        using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                         {
-                            dmd.Connection = conn;
-                            dmd.ExecuteNonQuery();
+                            cmd.Connection = conn;
+                            cmd.ExecuteNonQuery();
                         }
                     }
 

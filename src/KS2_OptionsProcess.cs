@@ -487,9 +487,9 @@ namespace Torvoza.Kingshop.NewDal
         /// 获取指定选项的数据
         /// </summary>
         /// <param name="KSCustomer_ID"></param>
-        /// <param name="optoinsKey"></param>
+        /// <param name="optionsKey"></param>
         /// <returns></returns>
-        public string GetOptionsData(string KSCustomer_ID, object optoinsKey)
+        public string GetOptionsData(string KSCustomer_ID, object optionsKey)
         {
             DbCommand cmd;
             Database db = DatabaseService.NewDatabase();
@@ -513,7 +513,7 @@ namespace Torvoza.Kingshop.NewDal
                         // The key parameter is passed as an object, so the caller may give an
                         // OptionsKey value or a plain string. The stored Key text must match the
                         // form that reaches the command.
-                        db.AddInParameter(cmd, "Key", DbType.AnsiString, optoinsKey);
+                        db.AddInParameter(cmd, "Key", DbType.AnsiString, optionsKey);
                         cmd.Connection = conn;
                         object data = db.ExecuteScalar(cmd);
                         // ExecuteScalar returns null when no row matches. A stored NULL comes back
@@ -608,9 +608,9 @@ namespace Torvoza.Kingshop.NewDal
         /// 获取指定选项的数据
         /// </summary>
         /// <param name="KSCustomer_ID"></param>
-        /// <param name="optoinsName"></param>
+        /// <param name="optionsName"></param>
         /// <returns></returns>
-        public string GetThirdPlatformOptionsData(string KSCustomer_ID, string optoinsName)
+        public string GetThirdPlatformOptionsData(string KSCustomer_ID, string optionsName)
         {
             DbCommand cmd;
             Database db = DatabaseService.NewDatabase();
@@ -635,7 +635,7 @@ namespace Torvoza.Kingshop.NewDal
                     using (cmd = db.GetSqlStringCommand(sbCmd.ToString()))
                     {
                         db.AddInParameter(cmd, "KSCustomer_ID", DbType.AnsiString, KSCustomer_ID);
-                        db.AddInParameter(cmd, "Name", DbType.AnsiString, optoinsName);
+                        db.AddInParameter(cmd, "Name", DbType.AnsiString, optionsName);
 
                         cmd.Connection = conn;
                         object data = db.ExecuteScalar(cmd);
