@@ -512,8 +512,7 @@ namespace Torvoza.Kingshop.NewDal
                     // PlatformID is sent as text and compared with the numeric column on the
                     // server.
                     db.AddInParameter(cmd, "PlatformID", DbType.AnsiString, platformID);
-                    DataTable dtApi = db.ExecuteDataSet(cmd).Tables[0];
-                    return dtApi;
+                    return db.ExecuteDataSet(cmd).Tables[0];
                 }
             }
             catch (Exception ex)
@@ -732,8 +731,7 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     db.AddInParameter(cmd, "PlatformID", DbType.AnsiString, sPlatformID);
                     db.AddInParameter(cmd, "ChannelOptionsName", DbType.AnsiString, sChannelOptionsName);
-                    DataTable dtApi = db.ExecuteDataSet(cmd).Tables[0];
-                    return dtApi;
+                    return db.ExecuteDataSet(cmd).Tables[0];
                 }
             }
             catch (Exception ex)
@@ -2065,8 +2063,7 @@ namespace Torvoza.Kingshop.NewDal
                         {
                             while (dr.Read())
                             {
-                                KSCustomerEx k2c = new KSCustomerEx(dr);
-                                ls.Add(k2c);
+                                ls.Add(new KSCustomerEx(dr));
                             }
                         }
                     }
@@ -2755,8 +2752,7 @@ CONVERT (nvarchar(12),dateadd(day,convert(int,ISNULL((Select top 1 CASE WHEN ISN
                     using (cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
-                        DataSet dt = db.ExecuteDataSet(cmd);
-                        return dt;
+                        return db.ExecuteDataSet(cmd);
                     }
                 }
             }
@@ -2814,8 +2810,7 @@ WHERE 1 = 1
                     using (cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
-                        DataSet dt = db.ExecuteDataSet(cmd);
-                        return dt;
+                        return db.ExecuteDataSet(cmd);
                     }
                 }
             }

@@ -410,7 +410,6 @@ namespace Torvoza.Kingshop.NewDal
         /// <returns></returns>
         public bool IsOptionsTrue(string ksCustomer_ID, OptionsKey key, bool defaultValue)
         {
-            bool rdValue = defaultValue;
             string optionsData = this.GetOptionsData(ksCustomer_ID, key);
             // Both a missing row and an empty Data value fall back to the default. Only a
             // non-empty stored text goes through ConvertToBool.
@@ -418,8 +417,7 @@ namespace Torvoza.Kingshop.NewDal
             {
                 return defaultValue;
             }
-            rdValue = ConvertService.ConvertToBool(optionsData);
-            return rdValue;
+            return ConvertService.ConvertToBool(optionsData);
         }
 
         /// <summary>
@@ -437,8 +435,6 @@ namespace Torvoza.Kingshop.NewDal
                 using (DbConnection conn = db.CreateConnection())
                 {
                     conn.Open();
-                    string tmpTableName = DatabaseService.NewTempTableName();
-
                     sbCmd.Length = 0;
                     // The rows from KS2_Options are followed by the two customer columns, shaped
                     // to look like option rows with the keys KS2_OuterCustomerID and
@@ -499,8 +495,6 @@ namespace Torvoza.Kingshop.NewDal
                 using (DbConnection conn = db.CreateConnection())
                 {
                     conn.Open();
-                    string tmpTableName = DatabaseService.NewTempTableName();
-
                     sbCmd.Length = 0;
                     sbCmd.AppendLine("SELECT a.Data ");
                     sbCmd.AppendLine("FROM [KS2_Options] a ");
@@ -620,8 +614,6 @@ namespace Torvoza.Kingshop.NewDal
                 using (DbConnection conn = db.CreateConnection())
                 {
                     conn.Open();
-                    string tmpTableName = DatabaseService.NewTempTableName();
-
                     sbCmd.Length = 0;
                     sbCmd.AppendLine("SELECT A.[Data] ");
                     sbCmd.AppendLine("FROM [ThirdPlatformOptions] A ");
