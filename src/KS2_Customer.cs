@@ -635,7 +635,7 @@ namespace Torvoza.Kingshop.NewDal
         public void GetWaybillAppKey(string KSCustomer_ID, out string realUserId, out string appKey)
         {
             // 将方法改成公用方法，使第三方APP（京东菜鸟等）通过方法动态传递“平台ID”与“平台选项”确定是否需要获取真实用户名ID和AppKey
-            GetWaybillAppKeyCommon(KSCustomer_ID, out realUserId, out appKey, default(string), default(string));
+            GetWaybillAppKeyCommon(KSCustomer_ID, out realUserId, out appKey, null, null);
         }
 
         public void GetWaybillAppKeyCommon(string KSCustomer_ID, out string realUserId, out string appKey, string sPlatformID, string sChannelOptionsName)
@@ -1440,7 +1440,7 @@ namespace Torvoza.Kingshop.NewDal
         {
             Database db = DatabaseService.NewDatabase();
             StringBuilder sb = new StringBuilder();
-            Core.ResultDataSet Result = new Core.ResultDataSet();
+            ResultDataSet Result = new ResultDataSet();
             try
             {
                 string sPlatformID = string.Empty;
@@ -1738,44 +1738,42 @@ namespace Torvoza.Kingshop.NewDal
             Database db = DatabaseService.NewDatabase();
             StringBuilder sb = new StringBuilder();
 
+            using (DbConnection conn = db.CreateConnection())
             {
-                using (DbConnection conn = db.CreateConnection())
+                conn.Open();
+
+                tran = conn.BeginTransaction();
+                try
                 {
-                    conn.Open();
-
-                    tran = conn.BeginTransaction();
-                    try
+                    sb.Length = 0;
+                    sb.AppendLine("UPDATE KS2_Customer");
+                    sb.AppendLine(" SET JDCustomerNo = @JDCustomerNo");
+                    sb.AppendLine(" WHERE KSCustomer_ID = @KSCustomer_ID");
+                    // The number is written only when none is stored yet, so an existing
+                    // JDCustomerNo is never overwritten.
+                    sb.AppendLine(" AND ISNULL(JDCustomerNo, '') = ''");
+                    using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
-                        sb.Length = 0;
-                        sb.AppendLine("UPDATE KS2_Customer");
-                        sb.AppendLine(" SET JDCustomerNo = @JDCustomerNo");
-                        sb.AppendLine(" WHERE KSCustomer_ID = @KSCustomer_ID");
-                        // The number is written only when none is stored yet, so an existing
-                        // JDCustomerNo is never overwritten.
-                        sb.AppendLine(" AND ISNULL(JDCustomerNo, '') = ''");
-                        using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
-                        {
-                            cmd.Connection = conn;
-                            cmd.Transaction = tran;
-                            db.AddInParameter(cmd, "KSCustomer_ID", DbType.AnsiString, KSCustomer_ID);
-                            db.AddInParameter(cmd, "JDCustomerNo", DbType.AnsiString, JDCustomerNo);
-                            result = cmd.ExecuteNonQuery();
-                        }
-
-                        // Zero rows means either no such channel or a number already present. Both
-                        // throw before Commit, so the transaction is left uncommitted.
-                        if (result == 0)
-                        {
-                            throw new Exception(string.Format("未找到KSCustomer_ID = '{0}'的记录，JDCustomerNo：{1}未保存。", KSCustomer_ID, JDCustomerNo));
-                        }
-
-                        tran.Commit();                        
+                        cmd.Connection = conn;
+                        cmd.Transaction = tran;
+                        db.AddInParameter(cmd, "KSCustomer_ID", DbType.AnsiString, KSCustomer_ID);
+                        db.AddInParameter(cmd, "JDCustomerNo", DbType.AnsiString, JDCustomerNo);
+                        result = cmd.ExecuteNonQuery();
                     }
-                    catch (Exception ex)
+
+                    // Zero rows means either no such channel or a number already present. Both
+                    // throw before Commit, so the transaction is left uncommitted.
+                    if (result == 0)
                     {
-                        Log.Instance.SaveLog("KS2_Customer(SaveJDCustomerNo)", ex, string.Format("更新失败KSCustomer_ID = '{0}'，JDCustomerNo：{1}未保存。", KSCustomer_ID, JDCustomerNo) + sb.ToString());
-                        throw ex;
+                        throw new Exception(string.Format("未找到KSCustomer_ID = '{0}'的记录，JDCustomerNo：{1}未保存。", KSCustomer_ID, JDCustomerNo));
                     }
+
+                    tran.Commit();                        
+                }
+                catch (Exception ex)
+                {
+                    Log.Instance.SaveLog("KS2_Customer(SaveJDCustomerNo)", ex, string.Format("更新失败KSCustomer_ID = '{0}'，JDCustomerNo：{1}未保存。", KSCustomer_ID, JDCustomerNo) + sb.ToString());
+                    throw ex;
                 }
             }
 
@@ -2311,10 +2309,10 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("SELECT A.* ");
                     sb.AppendLine(" FROM [" + tCust + "] A");
                     sb.AppendLine(" LEFT JOIN Customer B ON A.StoreNo = B.Customer_id");
-                   // This returns incoming stores whose StoreNo matches no Customer row. Head
-                   // stores are exempt, and a null IsHeadStore counts as not head.
-                   sb.AppendLine("WHERE ISNULL(B.Customer_id, '') = '' AND ISNULL(IsHeadStore, 0) = 0");
-                   
+                    // This returns incoming stores whose StoreNo matches no Customer row. Head
+                    // stores are exempt, and a null IsHeadStore counts as not head.
+                    sb.AppendLine("WHERE ISNULL(B.Customer_id, '') = '' AND ISNULL(IsHeadStore, 0) = 0");
+
                     using (cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
                         cmd.Connection = conn;
